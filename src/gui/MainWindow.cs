@@ -252,7 +252,7 @@ namespace Almerio
             lastSync = DateTime.UtcNow;
             var catalog = await Task.Run(() => access.Catalog());
             var previous = selectedLocation;
-            locations = catalog["profiles"].Cast<Dictionary<string, object>>().Select(x => new Location(x)).ToArray();
+            locations = ((System.Collections.IEnumerable)catalog["profiles"]).Cast<Dictionary<string, object>>().Select(x => new Location(x)).ToArray();
             selectedLocation = locations.FirstOrDefault(x => previous != null && Equals(x.Profile["id"], previous.Profile["id"])) ?? locations.FirstOrDefault();
             if (locations.Length > 0 && !showBusy && !tunnel.Running) detail.Text = "";
             if (locations.Length == 0 && !tunnel.Running)
