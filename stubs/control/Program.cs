@@ -2,8 +2,8 @@
 // and for the exit-IP service https://api.ipify.org, which can't be reached from here. Activation codes and profiles
 // come from data.json beside it; sessions live in memory, so a restart ends them all. Requests must carry the device
 // signature that Access makes. Settings: --urls (default: the three loopback addresses that stubs/setup puts into
-// /etc/hosts, port 443), --AccessSeconds (access-token lifetime, default 900), --Certificate and --CertificateKey
-// (PEM files, default: the ones stubs/setup makes in stubs/control/cert).
+// /etc/hosts, port 443) and --AccessSeconds (access-token lifetime, default 900). It serves the certificate that
+// stubs/setup makes in stubs/control/cert.
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
@@ -11,11 +11,9 @@ using System.Text.Json.Nodes;
 
 var builder = WebApplication.CreateBuilder(args);
 string certificates = Path.Combine(AppContext.BaseDirectory, "..", "cert");
-string certificate = builder.Configuration["Certificate"] ?? Path.Combine(certificates, "server.pem");
-string certificateKey = builder.Configuration["CertificateKey"] ?? Path.Combine(certificates, "server.key");
 builder.WebHost.UseUrls(builder.Configuration["urls"] ?? "https://127.0.0.2:443;https://127.0.0.3:443;https://127.0.0.4:443");
 builder.WebHost.ConfigureKestrel(kestrel => kestrel.ConfigureHttpsDefaults(https =>
-    https.ServerCertificate = X509Certificate2.CreateFromPemFile(certificate, certificateKey)));
+    https.ServerCertificate = X509Certificate2.CreateFromPemFile(Path.Combine(certificates, "server.pem"), Path.Combine(certificates, "server.key"))));
 long lifetime = long.Parse(builder.Configuration["AccessSeconds"] ?? "900");
 var app = builder.Build();
 
@@ -40,12 +38,13 @@ bool Signed(HttpRequest request, byte[] body, string publicKey) {
 }
 
 async Task<(byte[], JsonNode)> Body(HttpRequest request) {
-    using var bytes = new MemoryStream();
-    await request.Body.CopyToAsync(bytes);
+    using var stream = new MemoryStream();
+    await request.Body.CopyToAsync(stream);
+    byte[] bytes = stream.ToArray();
     try {
-        return (bytes.ToArray(), JsonNode.Parse(bytes.ToArray()));
+        return (bytes, JsonNode.Parse(bytes));
     } catch (System.Text.Json.JsonException) {
-        return (bytes.ToArray(), null);
+        return (bytes, null);
     }
 }
 
