@@ -168,11 +168,11 @@ internal sealed class Access : IDisposable {
                 if (response != null) {
                     throw ResponseError(path, response, activationSent);
                 }
-                bool resolutionFailure = error.Status == WebExceptionStatus.NameResolutionFailure ||
+                bool undelivered = error.Status == WebExceptionStatus.NameResolutionFailure ||
                     error.Status == WebExceptionStatus.ConnectFailure ||
                     error.Status == WebExceptionStatus.SecureChannelFailure ||
                     error.Status == WebExceptionStatus.TrustFailure;
-                throw NetworkError(activationSent && !resolutionFailure, error);
+                throw NetworkError(activationSent && !undelivered, error);
             }
         }
     }

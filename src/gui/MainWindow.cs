@@ -77,9 +77,9 @@ namespace Almerio
             settings.Font = new Font(Font.FontFamily, 15F, FontStyle.Bold);
             Place(settings, 334, 15, 42, 42);
             var menu = new ContextMenuStrip();
-            var session = new ToolStripMenuItem("Сведения о соединении");
-            session.Click += (s, e) => MessageBox.Show(this, exitIp == null ? "VPN отключён." : currentLocation + Environment.NewLine + "IP: " + exitIp, "Соединение");
-            menu.Items.AddRange(new ToolStripItem[] { update, session, logout });
+            var connection = new ToolStripMenuItem("Сведения о соединении");
+            connection.Click += (s, e) => MessageBox.Show(this, exitIp == null ? "VPN отключён." : currentLocation + Environment.NewLine + "IP: " + exitIp, "Соединение");
+            menu.Items.AddRange(new ToolStripItem[] { update, connection, logout });
             settings.ContextMenuStrip = menu;
             settings.Click += (s, e) => menu.Show(settings, new Point(0, settings.Height));
             status.Font = new Font(Font.FontFamily, 15F);
